@@ -340,6 +340,7 @@ namespace SAC
 
                 mScanner = new Scanner();
                 mPC = new PC();
+                mPC.m_FilterApStr = Settings.SAC_DefaultSupportAp;
                 mPC.GetPCInfo();
                 try
                 {

@@ -222,6 +222,9 @@ namespace SAC
         // Download
         public static string m_DownloadFolder = null;
 
+        // Scanner records
+        public static string m_ScannerFolder = null;
+
         // 7Zip
         public static string m_7ZipPath = null;
 
