@@ -146,7 +146,7 @@ namespace SAC
         }
 
         /// <summary>
-        /// The encoding that the file's byte-order mark names; the system's default without one,
+        /// The encoding that the file's byte-order mark names; UTF-8 without one,
         /// or when the file cannot be read.
         /// </summary>
         public static Encoding GetFileEncoding(string file)
@@ -169,7 +169,7 @@ namespace SAC
                 return Encoding.Unicode;
             if (bom[0] == 0xFE && bom[1] == 0xFF)
                 return Encoding.BigEndianUnicode;
-            return Encoding.Default;
+            return new UTF8Encoding(false);
         }
 
         #endregion

@@ -677,7 +677,7 @@ namespace SAC
                     {
                         string mSelfPath = Application.ExecutablePath.ToLower();
                         string mProcessPath = p.MainModule.FileName.ToLower();
-                        if (mSelfPath != mProcessPath)
+                        if (mSelfPath != mProcessPath && p.Id != Process.GetCurrentProcess().Id)
                         {
                             p.Kill();
                         }

@@ -188,7 +188,7 @@ namespace LibServer
                 // other failures retry straight away with the current timeout.
                 if (!test && sleepCount < RetryCount)
                 {
-                    if (message.Contains("504") || message.ToLower().Contains("timeout") || message.ToLower().Contains("time out") || message.ToLower().Contains("time-out"))
+                    if (message.Contains("504") || message.ToLower().Contains("timeout") || message.ToLower().Contains("time out") || message.ToLower().Contains("time-out") || message.ToLower().Contains("timed out"))
                     {
                         timeOut = DefaultTimeout * (sleepCount + 1);
                         System.Threading.Thread.Sleep(SleepTime * sleepCount);
@@ -432,7 +432,7 @@ namespace LibServer
                 }
                 if (!bRet && sleepCount < RetryCount)
                 {
-                    if (message.Contains("504") || message.ToLower().Contains("timeout") || message.ToLower().Contains("time out") || message.ToLower().Contains("time-out"))
+                    if (message.Contains("504") || message.ToLower().Contains("timeout") || message.ToLower().Contains("time out") || message.ToLower().Contains("time-out") || message.ToLower().Contains("timed out"))
                     {
                         timeOut = DefaultTimeout * (sleepCount + 1);
                         System.Threading.Thread.Sleep(SleepTime * sleepCount);
@@ -548,7 +548,7 @@ namespace LibServer
                 }
                 if (!bRet && sleepCount < RetryCount)
                 {
-                    if (message.Contains("504") || message.ToLower().Contains("timeout") || message.ToLower().Contains("time out") || message.ToLower().Contains("time-out"))
+                    if (message.Contains("504") || message.ToLower().Contains("timeout") || message.ToLower().Contains("time out") || message.ToLower().Contains("time-out") || message.ToLower().Contains("timed out"))
                     {
                         timeOut = DefaultTimeout * (sleepCount + 1);
                         System.Threading.Thread.Sleep(SleepTime * sleepCount);
@@ -695,7 +695,7 @@ namespace LibServer
                 }
                 if (!bRet && sleepCount < RetryCount)
                 {
-                    if (message.Contains("504") || message.ToLower().Contains("timeout") || message.ToLower().Contains("time out") || message.ToLower().Contains("time-out"))
+                    if (message.Contains("504") || message.ToLower().Contains("timeout") || message.ToLower().Contains("time out") || message.ToLower().Contains("time-out") || message.ToLower().Contains("timed out"))
                     {
                         timeOut = DefaultTimeout * (sleepCount + 1);
                         System.Threading.Thread.Sleep(SleepTime * sleepCount);
@@ -754,7 +754,7 @@ namespace LibServer
                 }
                 if (!bRet && sleepCount < RetryCount)
                 {
-                    if (message.Contains("504") || message.ToLower().Contains("timeout") || message.ToLower().Contains("time out") || message.ToLower().Contains("time-out"))
+                    if (message.Contains("504") || message.ToLower().Contains("timeout") || message.ToLower().Contains("time out") || message.ToLower().Contains("time-out") || message.ToLower().Contains("timed out"))
                     {
                         System.Threading.Thread.Sleep(SleepTime * sleepCount);
                     }
