@@ -175,17 +175,19 @@ namespace Tests
         }
 
         [Fact]
-        public void MergedJobTakesTheMatchedRecordsSnAndKeepsItsFields()
+        public void MergedJobTakesTheMatchedRecordsSnKeepsItsFieldsAndReportsTheError()
         {
             using (TestListener server = new TestListener())
             using (SacHome home = new SacHome(server.Port))
             {
                 home.AddScanner("X1", "SN123");
-                string json = home.WriteFile("job.json", Job.Replace("%CODE%", "0").Replace("SN123", "123"));
+                File.AppendAllText(Path.Combine(home.RunFolder, "ErrorCode.ini"), "1005=Lamp failure\n");
+                string json = home.WriteFile("job.json", Job.Replace("%CODE%", "1005").Replace("SN123", "123"));
 
                 home.Run(home.RunExe, "-jsonfile:" + json, "-mj");
 
-                JObject job = JObject.Parse(server.Received.Single(r => r.Path == "/api/scanner/job").Body);
+                Assert.Equal(new[] { "/api/sys/hello", "/api/scanner/job", "/api/scanner/status", "/api/scanner/eventlog" }, server.Received.Select(r => r.Path));
+                JObject job = JObject.Parse(server.Received[1].Body);
                 Assert.Equal("SN123", (string)job["SN"]);
                 Assert.Equal("pc1", (string)job["HostName"]);
                 Assert.Equal(3, (int)job["DI_PadScanCount"]);

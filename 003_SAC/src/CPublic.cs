@@ -291,6 +291,8 @@ namespace SAC
         public static bool SendScannerEventlog2Server(string ip, string port, PC pc, Scanner scanner, string key, out string apiodata)
         {
             JObject request = JObject.Parse(GetScannerJsonStr(scanner, pc, key));
+            request["Model"] = scanner.m_ScannerList[key].m_Model;
+            request["SN"] = scanner.m_ScannerList[key].m_STATUS.m_SN;
             request["Time"] = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
             return Post(ServerUrl(ip, port, Settings.API_scanner_eventlog), request.ToString(), out apiodata);
         }
@@ -314,7 +316,8 @@ namespace SAC
 
         /// <summary>
         /// One flat JSON object, with no nested object, of the scanner's record and the PC's
-        /// facts; the installed programs are one text of their names and versions.
+        /// facts; the installed programs are one text of their names and versions. Model and SN
+        /// are left to the job that it is merged into.
         /// </summary>
         public static string GetScannerJsonStr(Scanner scanner, PC pc, string key)
         {
@@ -322,8 +325,6 @@ namespace SAC
             PCINFO info = pc.m_PCInfo;
             JObject o = new JObject
             {
-                ["Model"] = item.m_Model,
-                ["SN"] = item.m_STATUS.m_SN,
                 ["FWVersion"] = item.m_FWVersion,
                 ["DriverVersion"] = item.m_DriverVersion,
                 ["ErrorCode"] = item.m_STATUS.m_ErrorCode,

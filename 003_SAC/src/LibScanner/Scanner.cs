@@ -61,9 +61,12 @@ namespace LibScanner
             return "";
         }
 
+        /// <summary>
+        /// The records are read whole when they are loaded and no file stays open, so nothing is
+        /// left to release; the loaded records stay readable.
+        /// </summary>
         public void Free()
         {
-            m_ScannerList.Clear();
         }
 
         private string Load(string file)
