@@ -23,7 +23,7 @@ namespace Tests
             }
         }
 
-        public static void UseSettings(int serverPort)
+        private static void UseSettings(int serverPort)
         {
             string dir = Path.Combine(Path.GetTempPath(), "sac-" + Guid.NewGuid().ToString("N"));
             Settings.m_SacFolder = dir;
