@@ -40,8 +40,8 @@ namespace SAC
 
             m_PC = new PC();
             m_PC.m_FilterApStr = Settings.SAC_DefaultSupportAp;
-            m_PC.PcCallback = PcCallback;
             m_PC.GetPCInfo();
+            m_PC.PcCallback = PcCallback;
             AddEvent("Info", string.Format("{0} ({1})", m_PC.m_PCInfo.MachineName, m_PC.m_PCInfo.Net_IP), Settings.SAC_DefTextColor);
         }
 
