@@ -290,7 +290,7 @@ namespace SAC
 
         public static bool SendScannerEventlog2Server(string ip, string port, PC pc, Scanner scanner, string key, out string apiodata)
         {
-            JObject request = JObject.Parse(GetScannerJsonStr(scanner, pc, key));
+            JObject request = ScannerJson(scanner, pc, key);
             request["Model"] = scanner.m_ScannerList[key].m_Model;
             request["SN"] = scanner.m_ScannerList[key].m_STATUS.m_SN;
             request["Time"] = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
@@ -321,9 +321,14 @@ namespace SAC
         /// </summary>
         public static string GetScannerJsonStr(Scanner scanner, PC pc, string key)
         {
+            return ScannerJson(scanner, pc, key).ToString(Formatting.None);
+        }
+
+        private static JObject ScannerJson(Scanner scanner, PC pc, string key)
+        {
             ScannerItem item = scanner.m_ScannerList[key];
             PCINFO info = pc.m_PCInfo;
-            JObject o = new JObject
+            return new JObject
             {
                 ["FWVersion"] = item.m_FWVersion,
                 ["DriverVersion"] = item.m_DriverVersion,
@@ -342,7 +347,6 @@ namespace SAC
                 ["Net_SubnetMask"] = info.Net_SubnetMask,
                 ["InstalledAp"] = string.Join("; ", info.InstApList.Values.Select(ap => (ap.DisplayName + " " + ap.DisplayVersion).Trim()))
             };
-            return o.ToString(Formatting.None);
         }
 
         /// <summary>
