@@ -32,7 +32,8 @@ namespace Tests
         public TestListener(Func<Request, Tuple<int, string>> respond = null)
         {
             this.respond = respond ?? (r => Tuple.Create(200, "{\"Status\":\"OK\",\"Message\":\"Hello\"}"));
-            listener.Prefixes.Add(Url + "/");
+            // Any host, so that the listener also serves as a proxy.
+            listener.Prefixes.Add("http://*:" + Port + "/");
             listener.Start();
             new Thread(Loop) { IsBackground = true }.Start();
         }

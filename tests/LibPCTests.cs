@@ -13,6 +13,11 @@ namespace Tests
         public void PcReadsItsFactsAndReportsAddressAndPowerEvents()
         {
             PC pc = new PC();
+            List<string> reports = new List<string>();
+            pc.PcCallback = reports.Add;
+            MethodInfo addressChanged = typeof(PC).GetMethod("AddressChangedCallback", BindingFlags.NonPublic | BindingFlags.Instance);
+            addressChanged.Invoke(pc, new object[] { null, EventArgs.Empty });
+            Assert.Empty(reports);
             pc.GetPCInfo();
 
             Assert.Equal(Environment.MachineName, pc.m_PCInfo.MachineName);
@@ -23,10 +28,8 @@ namespace Tests
             Assert.NotEqual("", pc.m_PCInfo.Net_IP);
             Assert.NotEqual("", pc.m_PCInfo.Net_SubnetMask);
 
-            List<string> reports = new List<string>();
-            pc.PcCallback = reports.Add;
             pc.m_PCInfo.Net_IP = "0.0.0.0";
-            typeof(PC).GetMethod("AddressChangedCallback", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(pc, new object[] { null, EventArgs.Empty });
+            addressChanged.Invoke(pc, new object[] { null, EventArgs.Empty });
 
             EventArrivedEventHandler powerEvent = (EventArrivedEventHandler)typeof(ManagementEventWatcher)
                 .GetField("EventArrived", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pc.eventWatcher);

@@ -39,6 +39,11 @@ namespace Tests
                 Assert.Equal(new[] { "POST /post {\"a\":1}", "GET /get ", "PUT /put {\"b\":2}", "PUT /file file body", "GET /info ", "GET /download " },
                     server.Received.Select(r => r.Method + " " + r.Path + " " + r.Body));
                 Assert.Equal("GET /download", File.ReadAllText(Path.Combine(dir, "down.txt")));
+
+                string proxyFile = Path.Combine(dir, "proxy.xml");
+                MyProxyXml.Save(proxyFile, new ProxyInfo { useProxy = true, proxyHost = "127.0.0.1", proxyPort = server.Port }, out message);
+                Assert.True(MyServer.PostToServer("http://sac.invalid/proxied", proxyFile, "{}", out response, out message));
+                Assert.Equal("POST http://sac.invalid/proxied", response);
             }
         }
 
@@ -58,6 +63,8 @@ namespace Tests
 
                 Assert.False(MyServer.PostToServer("http://127.0.0.1:" + TestListener.FreePort() + "/x", "", "{}", out response, out message));
                 Assert.StartsWith("10", message);
+                Assert.Equal("1999: Unknown error. (detail)", Gateway.MyHttpResult.ComposeMessage("", "", "detail"));
+                Assert.Equal("1201: Invalid.", Gateway.MyHttpResult.ComposeMessage("1201", "Invalid.", ""));
 
                 string messageFile = Path.Combine(Path.GetDirectoryName(typeof(MyServer).Assembly.Location), "Message.xml");
                 File.WriteAllText(messageFile, "<Messages><E00033>Keine Server-URL.</E00033></Messages>");
@@ -128,6 +135,7 @@ namespace Tests
             string message;
             MyProxyXml.Save(proxyFile, new ProxyInfo { useProxy = true, proxyHost = "proxy.local", proxyPort = 3128, proxyUser = "ann", proxyPassword = "secret" }, out message);
             string shownHost = null, shownPort = null, shownPassword = null;
+            char keyPressed = ' ';
 
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
             timer.Tick += (s, e) =>
@@ -138,6 +146,9 @@ namespace Tests
                 shownHost = dialog.Controls["textBoxHost"].Text;
                 shownPort = dialog.Controls["textBoxPort"].Text;
                 shownPassword = dialog.Controls["textBoxPassword"].Text;
+                dialog.Controls["textBoxPort"].KeyPress += (o, k) => keyPressed = k.KeyChar;
+                typeof(Control).GetMethod("OnKeyPress", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(dialog.Controls["textBoxPort"], new object[] { new KeyPressEventArgs('5') });
                 dialog.Controls["textBoxPort"].Text = "8080";
                 ((CheckBox)dialog.Controls["checkBoxUseProxy"]).Checked = false;
                 ((Button)dialog.Controls["buttonOK"]).PerformClick();
@@ -146,6 +157,7 @@ namespace Tests
             MyServer.ShowProxySetting("http://127.0.0.1/", proxyFile, "1033");
 
             Assert.Equal(new[] { "proxy.local", "3128", "secret" }, new[] { shownHost, shownPort, shownPassword });
+            Assert.Equal('5', keyPressed);
             Assert.DoesNotContain("secret", File.ReadAllText(proxyFile));
             ProxyInfo saved;
             Assert.True(MyProxyXml.Read(proxyFile, out saved, out message));

@@ -58,6 +58,8 @@ namespace LibPC
             {
                 Console.WriteLine(ex.Message);
             }
+            // Each program's key is opened from LocalMachine below, so the Uninstall key is done.
+            rkST.Close();
 
             // The list is cleared only after the Uninstall key has opened. If opening fails, the
             // early return leaves any earlier results in place.
@@ -184,6 +186,10 @@ namespace LibPC
                 {
                     Console.WriteLine(ex.Message);
                 }
+                finally
+                {
+                    if (rkSub != null) rkSub.Close();
+                }
             }
         }
 
@@ -200,8 +206,8 @@ namespace LibPC
                 // Connecting a UDP socket sends no packet but binds it to the local address the OS
                 // would route through, so LocalEndPoint gives the outbound address. Any failure,
                 // such as no network or DNS, yields an empty string.
-                var udpClient = new System.Net.Sockets.UdpClient(address, 1);
-                return ((IPEndPoint)udpClient.Client.LocalEndPoint).Address.ToString();
+                using (var udpClient = new System.Net.Sockets.UdpClient(address, 1))
+                    return ((IPEndPoint)udpClient.Client.LocalEndPoint).Address.ToString();
             }
             catch
             {
@@ -308,12 +314,14 @@ namespace LibPC
             {
                 // The processor counts as 64-bit when its identifier string contains "64" after
                 // the first character. A missing key or value falls back to "32".
-                if (Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0").
-                                    GetValue("Identifier").ToString().IndexOf("64") > 0)
+                using (RegistryKey rkCpu = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0"))
                 {
-                    strReturn = "64";
+                    if (rkCpu.GetValue("Identifier").ToString().IndexOf("64") > 0)
+                    {
+                        strReturn = "64";
+                    }
+                    else strReturn = "32";
                 }
-                else strReturn = "32";
             }
             catch
             {

@@ -27,9 +27,11 @@ namespace LibPC
 
         public void Free()
         {
+            NetworkChange.NetworkAddressChanged -= AddressChangedCallback;
             if (eventWatcher != null)
             {
                 eventWatcher.Stop();
+                eventWatcher.Dispose();
             }
         }
 
@@ -65,12 +67,13 @@ namespace LibPC
         }
 
         /// <summary>
-        /// With no listener attached, nothing is refreshed and the cached IP stays unchanged.
+        /// With no listener attached, or before GetPCInfo has read the facts, nothing is refreshed
+        /// and the cached IP stays unchanged.
         /// </summary>
         private void AddressChangedCallback(object sender, EventArgs e)
         {
             // Monitor IP
-            if (PcCallback == null) return;
+            if (PcCallback == null || m_PCInfo == null) return;
 
             // Only a change against the cached address refreshes the card info and notifies the
             // listener, so repeated address events with the same IP stay silent.

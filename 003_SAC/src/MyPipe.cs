@@ -35,11 +35,14 @@ namespace SAC
                     ss.WriteString(msgStr);
 
                 }
-                pipeClient.Close();
             }
             catch (Exception e)
             {
                 EventLog.Write(string.Format("<Exception> {0} ({1}.{2})", e.Message.ToString(), MethodInfo.GetCurrentMethod().DeclaringType.FullName, MethodInfo.GetCurrentMethod().Name));
+            }
+            finally
+            {
+                pipeClient.Close();
             }
 
             return true;
@@ -68,7 +71,10 @@ namespace SAC
             len = ioStream.ReadByte() * 256;
             len += ioStream.ReadByte();
             var inBuffer = new byte[len];
-            ioStream.Read(inBuffer, 0, len);
+            // The text may arrive in more than one piece.
+            int offset = 0, count;
+            while (offset < len && (count = ioStream.Read(inBuffer, offset, len - offset)) > 0)
+                offset += count;
 
             return streamEncoding.GetString(inBuffer);
         }

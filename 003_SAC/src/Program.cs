@@ -115,7 +115,7 @@ namespace SAC
                 }
 
                 // -quit builds the same mutex name, so it can tell when this UI has exited.
-                string mGUID = Assembly.GetExecutingAssembly().GetType().GUID.ToString();
+                string mGUID = typeof(Program).GUID.ToString();
 
                 // The Global\ prefix makes the mutex visible across sessions. The using block
                 // holds it until Application.Run returns.
@@ -191,7 +191,7 @@ namespace SAC
             }
             else if (ArgsDictionary.ContainsKey(CMD_EXIT) && string.IsNullOrEmpty(ArgsDictionary[CMD_EXIT]))
             {
-                string mGUID = Assembly.GetExecutingAssembly().GetType().GUID.ToString();
+                string mGUID = typeof(Program).GUID.ToString();
 
                 // RetVal first holds the registered message id and is then reused as the loop
                 // flag, set to 0 once the mutex is acquired.
@@ -251,7 +251,7 @@ namespace SAC
                 if (ArgsDictionary.ContainsKey(CMD_JSONFILE) && !string.IsNullOrEmpty(ArgsDictionary[CMD_JSONFILE]) && File.Exists(ArgsDictionary[CMD_JSONFILE]))
                 {
                     // Newlines are flattened so the JSON content fits on one log line.
-                    EventLog.Write("<-jsonfile> JsonContent: " + File.ReadAllText(ArgsDictionary[CMD_JSONFILE], CPublic.GetFileEncoding(ArgsDictionary[CMD_JSONFILE])).Replace('\n', ' ').Replace("\r\n", ""));
+                    EventLog.Write("<-jsonfile> JsonContent: " + File.ReadAllText(ArgsDictionary[CMD_JSONFILE], CPublic.GetFileEncoding(ArgsDictionary[CMD_JSONFILE])).Replace("\r\n", "").Replace('\n', ' '));
                 }
             }
             if (ArgsDictionary.ContainsKey(CMD_TEST))
@@ -428,11 +428,15 @@ namespace SAC
                             }
                         }
                     }
-                    catch (Exception exd) { EventLog.Write(exd.Message); return true; }
-                    finally
+                    catch (Exception exd)
                     {
+                        EventLog.Write(exd.Message);
                         if (mPC != null) mPC.Free();
                         if (mScanner != null) mScanner.Free();
+                        return true;
+                    }
+                    finally
+                    {
                         // The input file is gone from here on; the merged text lives only in
                         // mJsonContent.
                         if (File.Exists(ArgsDictionary[CMD_JSONFILE])) File.Delete(ArgsDictionary[CMD_JSONFILE]);
@@ -440,7 +444,8 @@ namespace SAC
                 }
                 else
                 {
-                    // This read does not detect the encoding, unlike the reads above.
+                    // File.ReadAllText detects the same byte order marks as GetFileEncoding and
+                    // falls back to UTF-8 as it does.
                     mJsonContent = File.ReadAllText(ArgsDictionary[CMD_JSONFILE]);
                 }
                 try
@@ -471,6 +476,8 @@ namespace SAC
                                 CPublic.UploadFiles(Settings.m_ServerIP, Settings.m_ServerPort, jsonkeys.Security.FileUrl, myUploadfile);
                             }
                         }
+                        if (mPC != null) mPC.Free();
+                        if (mScanner != null) mScanner.Free();
                         File.Delete(ArgsDictionary[CMD_JSONFILE]);
                         return true;
                     }

@@ -127,7 +127,7 @@ namespace System.Management
 
     public delegate void EventArrivedEventHandler(object sender, EventArrivedEventArgs e);
 
-    public class ManagementEventWatcher
+    public class ManagementEventWatcher : System.ComponentModel.Component
     {
         public EventQuery Query { get; set; }
 

@@ -21,10 +21,10 @@ namespace Gateway
 
         public static string ComposeMessage(string code, string message1, string message2)
         {
-            return string.Format("{0}: {1} ({2})",
+            return string.Format(!String.IsNullOrEmpty(message2) ? "{0}: {1} ({2})" : "{0}: {1}",
                 !String.IsNullOrEmpty(code) ? code : "1999",
                 !String.IsNullOrEmpty(message1) ? message1 : "Unknown error.",
-                !String.IsNullOrEmpty(message2) ? message2 : "").TrimEnd("()".ToCharArray());
+                message2);
         }
 
         public static string AppendMessage(string message1, string message2)
@@ -54,7 +54,7 @@ namespace Gateway
             try
             {
                 string dir = Path.GetDirectoryName(resultFile);
-                if (!Directory.Exists(dir))
+                if (!String.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                     Directory.CreateDirectory(dir);
                 File.WriteAllText(resultFile, message, Encoding.Unicode);
 

@@ -165,6 +165,7 @@ namespace LibServer
                     if (ex.Status == WebExceptionStatus.ProtocolError)
                     {
                         HttpStatusCode statusCode = ((HttpWebResponse)(ex.Response)).StatusCode;
+                        ex.Response.Close();
                         if (statusCode == HttpStatusCode.ProxyAuthenticationRequired)
                         {
                             // A proxy authentication failure will not go away by retrying, so the
@@ -385,7 +386,7 @@ namespace LibServer
 
                     HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(serverUrl);
                     httpWebRequest.Method = action.ToUpper();
-                    httpWebRequest.Proxy = proxy;
+                    if (proxy != null) httpWebRequest.Proxy = proxy;
                     // Without write buffering, ContentLength must be set before the body is
                     // written.
                     httpWebRequest.AllowWriteStreamBuffering = false;
@@ -487,7 +488,7 @@ namespace LibServer
                     //
                     HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(serverUrl);
                     httpWebRequest.Method = action.ToUpper();
-                    httpWebRequest.Proxy = proxy;
+                    if (proxy != null) httpWebRequest.Proxy = proxy;
                     httpWebRequest.AllowWriteStreamBuffering = false;
                     httpWebRequest.KeepAlive = false;
                     
@@ -571,9 +572,17 @@ namespace LibServer
         }
 
         /// <summary>
-        /// proxyFile is accepted but not read here; the request always goes direct with a null
-        /// proxy.
+        /// The proxy that proxyFile sets for serverUrl, or null when it sets none, and the request
+        /// then takes the system's proxy.
         /// </summary>
+        private static WebProxy GetProxy(String serverUrl, String proxyFile)
+        {
+            ProxyInfo proxySetting;
+            String message;
+            MyProxyXml.Read(proxyFile, out proxySetting, out message);
+            return GetProxy(serverUrl, ref proxySetting, out message);
+        }
+
         public static bool PostToServer(String serverUrl, String proxyFile, String jsonStr, out String responseText, out String message)
         {
             //
@@ -581,7 +590,7 @@ namespace LibServer
             responseText = "";
             message = "";
 
-            WebProxy proxy = null;
+            WebProxy proxy = GetProxy(serverUrl, proxyFile);
             return MyServerImp.PostToServer("POST", serverUrl, proxy, jsonStr, out responseText, out message);
         }
 
@@ -595,7 +604,7 @@ namespace LibServer
             responseText = "";
             message = "";
 
-            WebProxy proxy = null;
+            WebProxy proxy = GetProxy(serverUrl, proxyFile);
             return MyServerImp.PostToServer("GET", serverUrl, proxy, jsonStr, out responseText, out message);
         }
 
@@ -611,7 +620,7 @@ namespace LibServer
             responseText = "";
             message = "";
 
-            WebProxy proxy = null;
+            WebProxy proxy = GetProxy(serverUrl, proxyFile);
             return PutToServer(serverUrl, proxy, jsonStr, out responseText, out message);
         }
 
@@ -625,7 +634,7 @@ namespace LibServer
             responseText = "";
             message = "";
 
-            WebProxy proxy = null;
+            WebProxy proxy = GetProxy(serverUrl, proxyFile);
             return PutFileToServer("PUT", serverUrl, proxy, jsonStr, out responseText, out message);
         }
 
@@ -674,7 +683,7 @@ namespace LibServer
                 try
                 {
                     HttpWebRequest myReq = (HttpWebRequest)WebRequest.Create(requestUriString);
-                    myReq.Proxy = proxy;
+                    if (proxy != null) myReq.Proxy = proxy;
                     myReq.Method = "GET";
                     myReq.Timeout = timeOut;
                     // The response object itself is not closed here; only its stream is, through
@@ -712,7 +721,7 @@ namespace LibServer
             updateInfoStr = "";
             message = "";
 
-            WebProxy proxy = null;
+            WebProxy proxy = GetProxy(serverUrl, proxyFile);
             return MyServerImp.GetHttpTextResponse(serverUrl, proxy, out updateInfoStr, out message);
         }
 
@@ -739,7 +748,7 @@ namespace LibServer
                     // To download the files
                     using (WebClient webClient = new WebClient())
                     {
-                        webClient.Proxy = proxy;
+                        if (proxy != null) webClient.Proxy = proxy;
                         webClient.DownloadFile(serverFileUrl, file);
                     }
                     //
@@ -770,7 +779,7 @@ namespace LibServer
         {
             message = "";
 
-            WebProxy proxy = null;
+            WebProxy proxy = GetProxy(serverFileUrl, proxyFile);
             return MyServerImp.DownloadFile(serverFileUrl, proxy, newDownloadFile, out message);
         }      
     }

@@ -21,6 +21,7 @@ namespace MyControl
             {
                 nonNumberEntered = true;
             }
+            base.OnKeyDown(e);
         }
 
         protected override void OnKeyPress(System.Windows.Forms.KeyPressEventArgs e)
@@ -30,6 +31,7 @@ namespace MyControl
                 // Stop the character from being entered into the control since it is non-numerical.
                 e.Handled = true;
             }
+            base.OnKeyPress(e);
         }
     }
 }

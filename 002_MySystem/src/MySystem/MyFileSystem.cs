@@ -58,7 +58,7 @@ namespace MySystem
                     FileAttributes.Directory)
                 {
                     DirectoryInfo directory = new DirectoryInfo(dir);
-                    foreach (FileInfo file_enum in directory.GetFiles("*.*", SearchOption.AllDirectories))
+                    foreach (FileInfo file_enum in directory.GetFiles("*.*", SearchOption.TopDirectoryOnly))
                     {
                         List<string> current_list = GetAllFiles(file_enum.Directory+"/"+file_enum.Name);
                         if (current_list != null)
@@ -66,6 +66,14 @@ namespace MySystem
                             for (int i = 0, j = current_list.Count; i < j; i++)
                                 list.Add(current_list[i]);
                         }
+                    }
+                    // Each subfolder is listed on its own, so one that cannot be read is left out
+                    // instead of losing the whole listing.
+                    foreach (DirectoryInfo dir_enum in directory.GetDirectories())
+                    {
+                        List<string> current_list = GetAllFiles(dir_enum.FullName);
+                        if (current_list != null)
+                            list.AddRange(current_list);
                     }
                 }
                 else

@@ -15,8 +15,8 @@ namespace MySystem
             string[] FrameworkNames = null;
             try
             {
-                FrameworkNames =
-                    Registry.LocalMachine.OpenSubKey(FrameworkRegPath).GetSubKeyNames();
+                using (RegistryKey ndpKey = Registry.LocalMachine.OpenSubKey(FrameworkRegPath))
+                    FrameworkNames = ndpKey.GetSubKeyNames();
             }
             catch
             {
@@ -40,8 +40,8 @@ namespace MySystem
             string[] FrameworkNames = null;
             try
             {
-                FrameworkNames =
-                    Registry.LocalMachine.OpenSubKey(FrameworkRegPath).GetSubKeyNames();
+                using (RegistryKey ndpKey = Registry.LocalMachine.OpenSubKey(FrameworkRegPath))
+                    FrameworkNames = ndpKey.GetSubKeyNames();
             }
             catch
             {
@@ -65,10 +65,10 @@ namespace MySystem
                         VersionStrTmp.Split('.');
                     if (VersionStrArray.Length >= 2)
                         VersionValue =
-                            Convert.ToDouble(VersionStrArray[0] + "." + VersionStrArray[1]);
+                            Convert.ToDouble(VersionStrArray[0] + "." + VersionStrArray[1], System.Globalization.CultureInfo.InvariantCulture);
                     else
                         VersionValue =
-                            Convert.ToDouble(VersionStrArray[0]);
+                            Convert.ToDouble(VersionStrArray[0], System.Globalization.CultureInfo.InvariantCulture);
                 }
                 catch
                 {
@@ -94,6 +94,7 @@ namespace MySystem
                             details.Type = FrameworkType.CLIENT;
 
                             FrameworkList.Add(details);
+                            tempKey.Close();
                         }
 
                         tempKey =
@@ -110,6 +111,7 @@ namespace MySystem
                             details.Type = FrameworkType.FULL;
 
                             FrameworkList.Add(details);
+                            tempKey.Close();
                         }
                     }
                     else
@@ -128,6 +130,7 @@ namespace MySystem
                             details.Type = FrameworkType.FULL;
 
                             FrameworkList.Add(details);
+                            tempKey.Close();
                         }
                     }
 
@@ -162,7 +165,7 @@ namespace MySystem
             bool result = true;
 
             if (errorMsg.Contains(@"Global\.net clr networking".ToLower()) ||
-                errorMsg.Contains("system.net/defaultProxy"))
+                errorMsg.Contains("system.net/defaultProxy".ToLower()))
             {
                 formattedMsg = "Because of .NET Framework's limitation of restricted user, the process is failed. Please install .Net Framework 4.0 or higher.";
             }

@@ -62,11 +62,11 @@ namespace LibScanner
         }
 
         /// <summary>
-        /// The records are read whole when they are loaded and no file stays open, so nothing is
-        /// left to release; the loaded records stay readable.
+        /// Drops the loaded records; no file stays open.
         /// </summary>
         public void Free()
         {
+            m_ScannerList.Clear();
         }
 
         private string Load(string file)
