@@ -8,11 +8,11 @@ namespace SAC
     /// </summary>
     class EventLog
     {
-        private static readonly object x = new object();
+        private static readonly object logLock = new object();
 
         public static void Write(string text)
         {
-            lock (x)
+            lock (logLock)
             {
                 try
                 {

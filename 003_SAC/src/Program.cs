@@ -319,7 +319,7 @@ namespace SAC
                 string mHostName = "";
                 string mScannerKey = "";
                 string mJsonContent = "";
-                string mJobPath = "";
+                string mMatchedKey = "";
 
                 Int32 mDI_PadScanCount = 0;
                 Int32 mDI_ADFSingleModeScanCount = 0;
@@ -370,12 +370,12 @@ namespace SAC
                     if (!mScanner.LoadScannerData(o["Model"].ToString(), o["SN"].ToString()))
                     {
                         // When there is no exact match, the key returned here replaces Model_SN.
-                        mJobPath = mScanner.LoadScannerDataEx(o["Model"].ToString(), o["SN"].ToString());
-                        if (!string.IsNullOrEmpty(mJobPath))
+                        mMatchedKey = mScanner.LoadScannerDataEx(o["Model"].ToString(), o["SN"].ToString());
+                        if (!string.IsNullOrEmpty(mMatchedKey))
                         {
                             try
                             {
-                                mScannerKey = mJobPath;
+                                mScannerKey = mMatchedKey;
                             }
                             catch (Exception)
                             {
@@ -413,14 +413,14 @@ namespace SAC
                             mJsonContent = mJsonContent.Trim().TrimEnd(new char[] { '}' }) + "," + CPublic.GetScannerJsonStr(mScanner, mPC, mScannerKey).Replace("{", "");
                         }
 
-                        if (!string.IsNullOrEmpty(mJobPath))
+                        if (!string.IsNullOrEmpty(mMatchedKey))
                         {
                             try
                             {
                                 MyJob mMyJobTemp = JsonConvert.DeserializeObject<MyJob>(mJsonContent);
                                 // SN becomes the text after the first underscore of the key.
                                 // Example: "X1_123" gives "123" and "A_B_C" gives "B_C".
-                                mMyJobTemp.SN = mJobPath.Split(new string[] { "_" }, 2, StringSplitOptions.RemoveEmptyEntries)[1];
+                                mMyJobTemp.SN = mMatchedKey.Split(new string[] { "_" }, 2, StringSplitOptions.RemoveEmptyEntries)[1];
                                 mJsonContent = JsonConvert.SerializeObject(mMyJobTemp, Formatting.Indented);
                             }
                             catch (Exception)
@@ -463,11 +463,11 @@ namespace SAC
                     // falls through to the counter path.
                     if (ArgsDictionary.ContainsKey(CMD_SEC))
                     {
-                        string apiodata_1;
+                        string ocredjobData;
                         MySecurityKeys jsonkeys = null;
                         MyOcredjobJson myOcredjob = JsonConvert.DeserializeObject<MyOcredjobJson>(mJsonContent);
                         MyUploadfile myUploadfile = JsonConvert.DeserializeObject<MyUploadfile>(mJsonContent);
-                        if (CPublic.SendScannerOcredjob(Settings.m_ServerIP, Settings.m_ServerPort, JsonConvert.SerializeObject(myOcredjob, Newtonsoft.Json.Formatting.Indented), out apiodata_1, out jsonkeys))
+                        if (CPublic.SendScannerOcredjob(Settings.m_ServerIP, Settings.m_ServerPort, JsonConvert.SerializeObject(myOcredjob, Newtonsoft.Json.Formatting.Indented), out ocredjobData, out jsonkeys))
                         {
                             // Files are uploaded only when OCR.UploadFile is "true", in any letter
                             // case.

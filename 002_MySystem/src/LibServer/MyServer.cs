@@ -42,19 +42,19 @@ namespace LibServer
             String errMsg = "";
             if (ex is WebException)
             {
-                WebException exx = (WebException)(ex);
+                WebException webEx = (WebException)(ex);
                 // A protocol error carries an HTTP response, so the numeric status code such as
                 // 407 or 504 becomes the message prefix.
-                if (exx.Status == WebExceptionStatus.ProtocolError)
+                if (webEx.Status == WebExceptionStatus.ProtocolError)
                 {
-                    errMsg = MyHttpResult.ComposeMessage(((int)(((HttpWebResponse)(exx.Response)).StatusCode)).ToString(), ex.Message);
+                    errMsg = MyHttpResult.ComposeMessage(((int)(((HttpWebResponse)(webEx.Response)).StatusCode)).ToString(), ex.Message);
                 }
                 else
                 {
                     // Other web failures are prefixed with the WebExceptionStatus value padded to
                     // two digits, so that value is padded to 01, 02 and so on.
-                    String preMsgX = String.Format("{0:D2}", (int)(exx.Status));
-                    errMsg = MyHttpResult.ComposeMessage(MyStatus.ERRPRE_WEBEXCEPTION + preMsgX, ex.Message);
+                    String statusDigits = String.Format("{0:D2}", (int)(webEx.Status));
+                    errMsg = MyHttpResult.ComposeMessage(MyStatus.ERRPRE_WEBEXCEPTION + statusDigits, ex.Message);
                 }
             }
             else
@@ -449,7 +449,7 @@ namespace LibServer
         /// Same as ServerAction, but the request body is the raw contents of filepath, streamed in
         /// 1 KB pieces instead of held in memory.
         /// </summary>
-        private static bool ServerAction2(String action, String serverUrl, WebProxy proxy, String filepath, out String responseText, out String message)
+        private static bool ServerFileAction(String action, String serverUrl, WebProxy proxy, String filepath, out String responseText, out String message)
         {
             //
             // Reset responseText
@@ -568,7 +568,7 @@ namespace LibServer
 
         private static bool PutFileToServer(String action, String serverUrl, WebProxy proxy, String filepath, out String responseText, out String message)
         {
-            return ServerAction2(action, serverUrl, proxy, filepath, out responseText, out message);
+            return ServerFileAction(action, serverUrl, proxy, filepath, out responseText, out message);
         }
 
         /// <summary>

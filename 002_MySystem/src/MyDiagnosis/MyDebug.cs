@@ -8,11 +8,11 @@ namespace MyDiagnosis
     {
         public static bool Flag_Log = false;
         public static string LogFile = "";
-        private static object x;
+        private static object logLock;
 
         static MyDebug()
         {
-            x = new object();
+            logLock = new object();
 
             string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
@@ -37,7 +37,7 @@ namespace MyDiagnosis
             if (!Flag_Log)
                 return;
 
-            lock (x)
+            lock (logLock)
             {
                 string dtTimeStr = string.Format("{0:yyyy/MM/dd HH:mm:ss}", DateTime.Now);
                 string offset_Str = ">> ";

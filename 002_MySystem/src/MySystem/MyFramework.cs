@@ -147,7 +147,7 @@ namespace MySystem
                 RuntimeEnvironment.GetSystemVersion();
         }
 
-        public static string GetRuntimeVersion2()
+        public static string GetRuntimeMajorMinorVersion()
         {
             string[] verTmp = RuntimeEnvironment.GetSystemVersion().Split('.');
             if(verTmp.Length >=2)
@@ -176,7 +176,7 @@ namespace MySystem
             {
                 string verStr = "%VERPARAM%";
                 formattedMsg = "Microsoft .NET Framework " + verStr + " FULL version is required.";
-                formattedMsg = formattedMsg.Replace(verStr, MyFramework.GetRuntimeVersion2().ToLower().Trim('v'));
+                formattedMsg = formattedMsg.Replace(verStr, MyFramework.GetRuntimeMajorMinorVersion().ToLower().Trim('v'));
             }
             else if (errorMsg.Contains("Google".ToLower()) &&
                 errorMsg.Contains("AtomFeedParser.Parse".ToLower()) &&
@@ -184,7 +184,7 @@ namespace MySystem
             {
                 string verStr = "%VERPARAM%";
                 formattedMsg = "Microsoft .NET Framework " + verStr + " FULL version is required.";
-                formattedMsg = formattedMsg.Replace(verStr, MyFramework.GetRuntimeVersion2().ToLower().Trim('v'));
+                formattedMsg = formattedMsg.Replace(verStr, MyFramework.GetRuntimeMajorMinorVersion().ToLower().Trim('v'));
             }
             else
             {
