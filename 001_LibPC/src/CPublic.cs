@@ -14,8 +14,8 @@ namespace LibPC
         public static void GetInfo(ref PCINFO m_PCINFO)
         {
             m_PCINFO.UserName = Environment.UserName;
-            m_PCINFO.MachineName = Environment.MachineName.ToString();                         
-            m_PCINFO.UserDomainName = Environment.UserDomainName.ToString();            
+            m_PCINFO.MachineName = Environment.MachineName;                         
+            m_PCINFO.UserDomainName = Environment.UserDomainName;            
             m_PCINFO.ProcessorBits = GetProcessorBits();
             m_PCINFO.ProcessorCount = Environment.ProcessorCount.ToString();
             m_PCINFO.PhysicalMemory = GetPhysicalMemorySize();

@@ -38,7 +38,7 @@ namespace SAC
             }
             catch (Exception e)
             {
-                EventLog.Write(string.Format("<Exception> {0} ({1}.{2})", e.Message.ToString(), MethodInfo.GetCurrentMethod().DeclaringType.FullName, MethodInfo.GetCurrentMethod().Name));
+                EventLog.Write(string.Format("<Exception> {0} ({1}.{2})", e.Message, MethodInfo.GetCurrentMethod().DeclaringType.FullName, MethodInfo.GetCurrentMethod().Name));
             }
             finally
             {
@@ -90,7 +90,7 @@ namespace SAC
             int len = outBuffer.Length;
             if (len > UInt16.MaxValue)
             {
-                len = (int)UInt16.MaxValue;
+                len = UInt16.MaxValue;
             }
             ioStream.WriteByte((byte)(len / 256));
             ioStream.WriteByte((byte)(len & 255));

@@ -197,8 +197,8 @@ namespace SAC
                 // flag, set to 0 once the mutex is acquired.
                 UInt32 RetVal = Settings.RegisterWindowMessage(Settings.SAC_TitleStr);
 
-                // 0xFFFF is HWND_BROADCAST, so every top-level window receives the quit message.
-                Settings.SendNotifyMessage(0xFFFF, RetVal, 0, 0);
+                // Every top-level window receives the quit message.
+                Settings.SendNotifyMessage(Settings.HWND_BROADCAST, RetVal, 0, 0);
 
                 // Polls once a second and returns only after the running UI has released its
                 // mutex.
@@ -223,8 +223,7 @@ namespace SAC
             {
                 try
                 {
-                    string mConnect = "0";
-                    mConnect = Afx.AfxReadIni("Status", "ConnectServer", "0", Settings.m_SacIni);
+                    string mConnect = Afx.AfxReadIni("Status", "ConnectServer", "0", Settings.m_SacIni);
                     // args[1] is taken by position, so the target ini path must be the second
                     // argument. A missing path throws, and the exception is ignored.
                     Afx.AfxWriteIni("Status", "ConnectServer", mConnect, args[1]);

@@ -42,18 +42,18 @@ namespace LibServer
             String errMsg = "";
             if (ex is WebException)
             {
-                WebException webEx = (WebException)(ex);
+                WebException webEx = (WebException)ex;
                 // A protocol error carries an HTTP response, so the numeric status code such as
                 // 407 or 504 becomes the message prefix.
                 if (webEx.Status == WebExceptionStatus.ProtocolError)
                 {
-                    errMsg = MyHttpResult.ComposeMessage(((int)(((HttpWebResponse)(webEx.Response)).StatusCode)).ToString(), ex.Message);
+                    errMsg = MyHttpResult.ComposeMessage(((int)((HttpWebResponse)webEx.Response).StatusCode).ToString(), ex.Message);
                 }
                 else
                 {
                     // Other web failures are prefixed with the WebExceptionStatus value padded to
                     // two digits, so that value is padded to 01, 02 and so on.
-                    String statusDigits = String.Format("{0:D2}", (int)(webEx.Status));
+                    String statusDigits = String.Format("{0:D2}", (int)webEx.Status);
                     errMsg = MyHttpResult.ComposeMessage(MyStatus.ERRPRE_WEBEXCEPTION + statusDigits, ex.Message);
                 }
             }
@@ -164,7 +164,7 @@ namespace LibServer
                     message = ComposeExceptionMessage(ex);
                     if (ex.Status == WebExceptionStatus.ProtocolError)
                     {
-                        HttpStatusCode statusCode = ((HttpWebResponse)(ex.Response)).StatusCode;
+                        HttpStatusCode statusCode = ((HttpWebResponse)ex.Response).StatusCode;
                         ex.Response.Close();
                         if (statusCode == HttpStatusCode.ProxyAuthenticationRequired)
                         {

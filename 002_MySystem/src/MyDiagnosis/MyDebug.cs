@@ -56,9 +56,8 @@ namespace MyDiagnosis
                         File.AppendAllText(LogFile, message);
                     }
                 }
-                catch (Exception ex)
+                catch
                 {
-                    string exMsg = ex.Message;
                 }
             }
         }

@@ -60,7 +60,7 @@ namespace MySystem
 
                 try
                 {
-                    VersionStrTmp = FrameworkNames[i].Trim().ToLower().TrimStart('v').ToString();
+                    VersionStrTmp = FrameworkNames[i].Trim().ToLower().TrimStart('v');
                     string[] VersionStrArray =
                         VersionStrTmp.Split('.');
                     if (VersionStrArray.Length >= 2)
