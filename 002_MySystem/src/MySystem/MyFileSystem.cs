@@ -14,17 +14,17 @@ namespace MySystem
     {
         public static string GetSubstituteName(string file)
         {
-            string file2 = file.Trim();
+            string substitute = file.Trim();
             uint index = 0;
-            while (File.Exists(file2))
+            while (File.Exists(substitute))
             {
-                file2 = file.Trim();
+                substitute = file.Trim();
                 string indexStr = " - (" + (++index).ToString() + ")";
-                int pos = file2.LastIndexOf(".");
+                int pos = substitute.LastIndexOf(".");
                 if (pos > 0)
-                    file2 = file2.Insert(pos, indexStr);
+                    substitute = substitute.Insert(pos, indexStr);
                 else
-                    file2 += indexStr;
+                    substitute += indexStr;
 
                 if (index == 99)
                     break;
@@ -33,16 +33,16 @@ namespace MySystem
             {
                 DateTime currentTime = DateTime.Now;
                 string dtStr = "-" + currentTime.ToString("yyyyMMddHHmmssfff");
-                file2 = file.Trim();
+                substitute = file.Trim();
 
-                int pos = file2.LastIndexOf(".");
+                int pos = substitute.LastIndexOf(".");
                 if (pos > 0)
-                    file2 = file2.Insert(pos, dtStr);
+                    substitute = substitute.Insert(pos, dtStr);
                 else
-                    file2 += dtStr;
+                    substitute += dtStr;
             }
 
-            return file2;
+            return substitute;
         }
 
         public static List<string> GetAllFiles(string dir)
