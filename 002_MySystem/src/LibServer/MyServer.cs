@@ -71,6 +71,15 @@ namespace LibServer
         }
 
         /// <summary>
+        /// True when the error text tells of a time-out, a gateway's 504 among them.
+        /// </summary>
+        private static bool IsTimeoutMessage(String message)
+        {
+            String lower = message.ToLower();
+            return message.Contains("504") || lower.Contains("timeout") || lower.Contains("time out") || lower.Contains("time-out") || lower.Contains("timed out");
+        }
+
+        /// <summary>
         /// Returns null when the proxy is turned off or cannot be auto-detected; only the
         /// auto-detect failure also sets message, and callers use that to tell the two cases apart.
         /// </summary>
@@ -189,7 +198,7 @@ namespace LibServer
                 // other failures retry straight away with the current timeout.
                 if (!test && sleepCount < RetryCount)
                 {
-                    if (message.Contains("504") || message.ToLower().Contains("timeout") || message.ToLower().Contains("time out") || message.ToLower().Contains("time-out") || message.ToLower().Contains("timed out"))
+                    if (IsTimeoutMessage(message))
                     {
                         timeOut = DefaultTimeout * (sleepCount + 1);
                         System.Threading.Thread.Sleep(SleepTime * sleepCount);
@@ -433,7 +442,7 @@ namespace LibServer
                 }
                 if (!bRet && sleepCount < RetryCount)
                 {
-                    if (message.Contains("504") || message.ToLower().Contains("timeout") || message.ToLower().Contains("time out") || message.ToLower().Contains("time-out") || message.ToLower().Contains("timed out"))
+                    if (IsTimeoutMessage(message))
                     {
                         timeOut = DefaultTimeout * (sleepCount + 1);
                         System.Threading.Thread.Sleep(SleepTime * sleepCount);
@@ -549,7 +558,7 @@ namespace LibServer
                 }
                 if (!bRet && sleepCount < RetryCount)
                 {
-                    if (message.Contains("504") || message.ToLower().Contains("timeout") || message.ToLower().Contains("time out") || message.ToLower().Contains("time-out") || message.ToLower().Contains("timed out"))
+                    if (IsTimeoutMessage(message))
                     {
                         timeOut = DefaultTimeout * (sleepCount + 1);
                         System.Threading.Thread.Sleep(SleepTime * sleepCount);
@@ -704,7 +713,7 @@ namespace LibServer
                 }
                 if (!bRet && sleepCount < RetryCount)
                 {
-                    if (message.Contains("504") || message.ToLower().Contains("timeout") || message.ToLower().Contains("time out") || message.ToLower().Contains("time-out") || message.ToLower().Contains("timed out"))
+                    if (IsTimeoutMessage(message))
                     {
                         timeOut = DefaultTimeout * (sleepCount + 1);
                         System.Threading.Thread.Sleep(SleepTime * sleepCount);
@@ -763,7 +772,7 @@ namespace LibServer
                 }
                 if (!bRet && sleepCount < RetryCount)
                 {
-                    if (message.Contains("504") || message.ToLower().Contains("timeout") || message.ToLower().Contains("time out") || message.ToLower().Contains("time-out") || message.ToLower().Contains("timed out"))
+                    if (IsTimeoutMessage(message))
                     {
                         System.Threading.Thread.Sleep(SleepTime * sleepCount);
                     }
