@@ -623,16 +623,10 @@ namespace SAC
             // rest.
             if (m_Path.Length > 10 && Directory.Exists(m_Path))
             {
-                System.IO.DirectoryInfo m_FolderInfo = new DirectoryInfo(m_Path);
-
                 try
                 {
-                    //Remove all files
-                    foreach (System.IO.FileInfo m_File in m_FolderInfo.GetFiles())
-                        m_File.Delete();
-                    //Remove all folders
-                    foreach (System.IO.DirectoryInfo m_SubFolder in m_FolderInfo.GetDirectories())
-                        m_SubFolder.Delete(true);
+                    //Remove all files and folders
+                    CPublic.ClearFolder(m_Path);
 
                     Directory.Delete(m_Path);
                 }
